@@ -196,6 +196,8 @@ namespace App.ConvexHull
         this.AddPoint(point);
       }
 
+      this.RemoveDegenerateFaces();
+
       // Two faces means a flat hull, front and back, which cannot be cut into a skin. The && binds
       // tighter than ||, so the second test requires both a zero skin and a vertex count under the
       // limit.
@@ -952,7 +954,7 @@ namespace App.ConvexHull
               previous.Twin.Twin = twinNext.Twin;
               twinNext.Twin.Twin = previous.Twin;
               edge = twinPrevious;
-              while (edge != twinPrevious)
+              while (edge.Origin != previous.Origin)
               {
                 edge.Origin = previous.Origin;
                 edge = edge.Previous.Twin;
