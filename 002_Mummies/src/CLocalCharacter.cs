@@ -570,7 +570,13 @@ namespace Mummies
 			if (profileData != null)
 			{
 				// Uses the entry built in GetLevelResults, so that must run first.
+				profileData.InitLevelScores(CharacterParams.LevelCount);
 				profileData.SetLevelScore(levelIndex, mLevelResults.mScore);
+				if (success)
+				{
+					// A won level unlocks the next one.
+					profileData.UnlockedLevels = CMath.Max(profileData.UnlockedLevels, levelIndex + 2);
+				}
 			}
 		}
 

@@ -142,6 +142,7 @@ namespace Mummies
 			CloseThisLayer();
 			CSinglePlayerGameMode.COpenParams gameModeParams = new CSinglePlayerGameMode.COpenParams();
 			gameModeParams.ResumeSavedGame = true;
+			gameModeParams.LevelIndex = GetProfileData().UnlockedLevels - 1;
 			LayerManager.OpenLayer("SinglePlayerGameMode", gameModeParams);
 		}
 
@@ -167,6 +168,12 @@ namespace Mummies
 		/// </summary>
 		private void OnConfirmOverwrite()
 		{
+			CProfileData profileData = GetProfileData();
+			if (profileData != null)
+			{
+				profileData.ClearLevelScores();
+			}
+
 			CloseThisLayer();
 			CSinglePlayerGameMode.COpenParams gameModeParams = new CSinglePlayerGameMode.COpenParams();
 			gameModeParams.ResumeSavedGame = false;
