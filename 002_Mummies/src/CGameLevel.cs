@@ -28,8 +28,8 @@ namespace Mummies
         /// </summary>
         private CArray<Matrix> mBotSpawnPoints;
         /// <summary>
-        /// Index of the next bot to spawn; only ever increases, and it advances even when the bot
-        /// at that index is not hidden.
+        /// Index of the next bot to spawn; it only increases during a play of the level, and it
+        /// advances even when the bot at that index is not hidden.
         /// </summary>
         private int mBotIndex;
         private int mMaxSimultaneousBots;
@@ -173,6 +173,10 @@ namespace Mummies
 		override protected void Restart()
 		{
 			base.Restart();
+			// A replay spawns every bot again, from every spawn point.
+			mBotIndex = 0;
+			mBotSpawnPoints = new CArray<Matrix>();
+			InitBotSpawnPoints();
 		}
 
 		#region Private methods.

@@ -121,7 +121,7 @@ namespace Engine
 
     public static class CMath
     {
-        private static readonly Random sRandom = new Random(1);
+        private static Random sRandom;
 
         public static int Max(int a, int b) => Math.Max(a, b);
 
@@ -134,6 +134,9 @@ namespace Engine
         public static float Lerp(float a, float b, float amount) => a + (b - a) * amount;
 
         public static int GetRandomInt(int max) => sRandom.Next(max);
+
+        /// <summary>Each game starts the same sequence, so that a run can be repeated.</summary>
+        internal static void Reset() => sRandom = new Random(1);
     }
 
     public class CArray<T>

@@ -37,6 +37,7 @@ namespace Engine.Games.Action
             LayerManager.Reset();
             Input.API.ControllerManager.Reset();
             Graphics.API.SceneManager.Reset();
+            CMath.Reset();
             mGameParams = XElement.Load(Path.Combine(AppContext.BaseDirectory, "Content", gameParams + ".xml"));
             mActionGameParams = XElement.Load(Path.Combine(AppContext.BaseDirectory, "Content", actionGameParams + ".xml"));
             VoicePlayer = CReflectionHelper.Create<IVoicePlayer>((string)mGameParams.Attribute("VoicePlayer"));
