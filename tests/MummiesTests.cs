@@ -99,7 +99,8 @@ namespace Tests
     [Fact]
     public void UnlockIsNotAllowedWithoutSignIn()
     {
-      var lines = Lines(Play("press Unlock", "accept", "press NewGame"));
+      var lines = Lines(Play("jump", "press Unlock", "accept", "press NewGame"));
+      Assert.Contains("unknown command: jump", lines);
       Assert.Contains("open PurchaseNotAllowedDialog", lines);
       Assert.Contains("close PurchaseNotAllowedDialog", lines);
       Assert.DoesNotContain(lines, l => l.StartsWith("marketplace"));
@@ -122,8 +123,16 @@ namespace Tests
     [Fact]
     public void ScoreBoardTogglesLocalAndGlobalAndClosesOnAccept()
     {
-      var lines = Lines(Play("press ScoreBoard", "y", "accept"));
+      Directory.CreateDirectory(_saves);
+      File.WriteAllLines(Path.Combine(_saves, "LocalScores.txt"), Enumerable.Range(1, 7).Select(i => "1\t0\tP" + i + "\t" + i * 100));
+      var lines = Lines(Play("press ScoreBoard", "walk 0 -1", "wait 0.5", "y", "accept"));
       Assert.Contains("label ScoreBoard.Description: Tomb raiders: total scores", lines);
+      Assert.Contains(string.Format("label ScoreBoard.Row0: {0,3}   {1,-16}   {2,9}", 1, "P7", 700), lines);
+      // The stick scrolls down to the last rows, one a delay.
+      Assert.Contains(string.Format("label ScoreBoard.Row0: {0,3}   {1,-16}   {2,9}", 2, "P6", 600), lines);
+      Assert.Contains(string.Format("label ScoreBoard.Row4: {0,3}   {1,-16}   {2,9}", 7, "P1", 100), lines);
+      Assert.Contains("shown ScoreBoard.UpArrow", lines);
+      Assert.Contains("hidden ScoreBoard.DownArrow", lines);
       Assert.Contains("hidden ScoreBoard.GlobalTitle", lines);
       Assert.Contains("shown ScoreBoard.GlobalTitle", lines);
       Assert.Contains("hidden ScoreBoard.LocalTitle", lines);

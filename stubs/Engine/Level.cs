@@ -175,6 +175,7 @@ namespace Engine.Games.Action
         private const int Finishing = 1;
         private const int Results = 2;
         internal readonly List<CCharacter> mCharacters = new List<CCharacter>();
+        private readonly CArray<TSharedCharacterData> mSharedData = new CArray<TSharedCharacterData>();
         private readonly CStateMachine mStateMachine = new CStateMachine();
         private CGameMode mGameMode;
         private bool mLost;
@@ -215,15 +216,14 @@ namespace Engine.Games.Action
             Current = level;
             level.mGameMode = gameMode;
             Simulator.Load(param.mData);
-            var sharedData = new CArray<TSharedCharacterData>();
             int localIndex = 0;
             foreach (XElement character in param.mData.Elements("Character"))
             {
                 XElement template = CActionGame.Current.ActionGameParams.Elements("Character").First(t => (string)t.Attribute("Name") == (string)character.Attribute("Template"));
                 bool isLocal = (bool?)template.Attribute("Local") ?? false;
-                var characterParams = new CCharacterParams(character, new CCharacterTemplate(template), param, sharedData,
+                var characterParams = new CCharacterParams(character, new CCharacterTemplate(template), param, level.mSharedData,
                     isLocal ? localIndex++ : -1, level.mCharacters.Count + 1, isLocal ? ControllerManager.PlayerName : (string)template.Attribute("Name") + level.mCharacters.Count);
-                sharedData.Add(default);
+                level.mSharedData.Add(default);
                 level.mCharacters.Add(CReflectionHelper.Create<CCharacter>((string)template.Attribute("Class"), characterParams));
             }
 
@@ -258,7 +258,7 @@ namespace Engine.Games.Action
             for (int i = 0; i < mCharacters.Count; i++)
             {
                 CCharacter c = mCharacters[i];
-                mCharacters[0].CharacterParams.SharedData.Set(i, new TSharedCharacterData
+                mSharedData.Set(i, new TSharedCharacterData
                 {
                     mEntityId = c.Id, mIsLocal = c.IsLocal, mPosition = c.Position, mCapsuleHeight = c.CapsuleHeight, mIsDead = c.FullDamage
                 });
