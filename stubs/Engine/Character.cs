@@ -112,7 +112,6 @@ namespace Engine.Games.Action
         private float mUpperTime;
         private int mActiveWeapon;
         private bool mVisible = true;
-        private TTime mLoopTime;
         internal int mGameState;
 
         public CCharacter(CCharacterParams param) : base(param.Id)
