@@ -426,11 +426,11 @@ namespace Engine.Games.Action
             Position += LinearVelocity * elapsed.FloatSeconds;
             if (IsLocal)
             {
-                foreach (XElement box in CharacterParams.mData.Parent.Elements("Trigger"))
+                foreach ((string name, BoundingBox box) in Simulator.Triggers)
                 {
-                    if (Simulator.Inside(box, Position) && !Simulator.Inside(box, before))
+                    if (box.Contains(Position.ToXnaVector3()) != ContainmentType.Disjoint && box.Contains(before.ToXnaVector3()) == ContainmentType.Disjoint)
                     {
-                        OnTrigger(new CTrigger((string)box.Attribute("Name")));
+                        OnTrigger(new CTrigger(name));
                     }
                 }
             }

@@ -75,12 +75,15 @@ namespace Engine.Games.Action
             }
         }
 
+        /// <summary>The local player, while the level's game mode is the top screen.</summary>
+        private CCharacter Player => LayerManager.Top == GameMode ? GameMode?.Level?.GetLocalCharacter(0) : null;
+
         private static float Number(string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
 
         private bool Command(string[] words)
         {
             CLayer top = LayerManager.Top;
-            CCharacter player = top == GameMode ? GameMode?.Level?.GetLocalCharacter(0) : null;
+            CCharacter player = Player;
             switch (words[0] + words.Length)
             {
                 case "press2":
@@ -151,7 +154,7 @@ namespace Engine.Games.Action
         private void Frame()
         {
             CLayer top = LayerManager.Top;
-            CCharacter player = top == GameMode ? GameMode?.Level?.GetLocalCharacter(0) : null;
+            CCharacter player = Player;
             if (player != null && GameMode.IsRunning)
             {
                 Bind(player, "Run", mRun);

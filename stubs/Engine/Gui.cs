@@ -378,6 +378,7 @@ namespace Engine.Gui
     public class CScoreBoardLayer : CLayer
     {
         private bool mShowingGlobal;
+        private List<Games.API.ScoreBoardManager.TScore> mScores;
         private int mFirstRow;
         private TTime mSinceScroll;
 
@@ -400,7 +401,7 @@ namespace Engine.Gui
             mShowingGlobal = false;
             UpdateTitle(false);
             ChangeLabelText(ScoreBoardDescriptionLabel, mParams.Properties.GetStringProperty("Description"));
-            ShowRows();
+            ReadScores();
         }
 
         public void ToggleLocalGlobal()
@@ -408,7 +409,7 @@ namespace Engine.Gui
             mShowingGlobal = !mShowingGlobal;
             mFirstRow = 0;
             UpdateTitle(mShowingGlobal);
-            ShowRows();
+            ReadScores();
         }
 
         protected virtual void UpdateTitle(bool showingGlobal)
@@ -450,12 +451,16 @@ namespace Engine.Gui
             }
         }
 
-        private List<Games.API.ScoreBoardManager.TScore> Scores => Games.API.ScoreBoardManager.GetScores(
-            mShowingGlobal, mParams.Properties.GetIntProperty("GameModeId"), mParams.Properties.GetIntProperty("StageId"));
+        private void ReadScores()
+        {
+            mScores = Games.API.ScoreBoardManager.GetScores(
+                mShowingGlobal, mParams.Properties.GetIntProperty("GameModeId"), mParams.Properties.GetIntProperty("StageId"));
+            ShowRows();
+        }
 
         private void ShowRows()
         {
-            var scores = Scores;
+            var scores = mScores;
             int rows = mParams.Properties.GetIntProperty("Rows");
             for (int i = 0; i < rows; i++)
             {
@@ -472,7 +477,7 @@ namespace Engine.Gui
         {
             mSinceScroll += CActionGame.FrameTime;
             int step = stick.Y < -0.5f ? 1 : stick.Y > 0.5f ? -1 : 0;
-            int last = Math.Max(Scores.Count - mParams.Properties.GetIntProperty("Rows"), 0);
+            int last = Math.Max(mScores.Count - mParams.Properties.GetIntProperty("Rows"), 0);
             if (step != 0 && mSinceScroll >= ScrollingDelay && mFirstRow + step >= 0 && mFirstRow + step <= last)
             {
                 mSinceScroll = new TTime();

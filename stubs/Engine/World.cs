@@ -141,6 +141,8 @@ namespace Engine.Physics.API
         private static readonly HashSet<(int, int)> sDisabled = new HashSet<(int, int)>();
         private static List<BoundingBox> sObstacles = new List<BoundingBox>();
 
+        internal static List<(string, BoundingBox)> Triggers { get; private set; } = new List<(string, BoundingBox)>();
+
         public static ICollisionDetector CollisionDetector { get; } = new CCollisionDetector();
 
         public static void EnableCollisions(int groupA, int groupB, bool enabled)
@@ -163,9 +165,12 @@ namespace Engine.Physics.API
         private static BoundingBox Box(XElement data) => new BoundingBox(
             new CPropertyParser(data).GetVector3Property("Min").ToXnaVector3(), new CPropertyParser(data).GetVector3Property("Max").ToXnaVector3());
 
-        internal static void Load(XElement level) => sObstacles = level.Elements("Box").Select(Box).ToList();
-
-        internal static bool Inside(XElement box, TVector3 point) => Box(box).Contains(point.ToXnaVector3()) != ContainmentType.Disjoint;
+        /// <summary>Reads the level's obstacle boxes and trigger boxes (Trigger: Name, Min, Max).</summary>
+        internal static void Load(XElement level)
+        {
+            sObstacles = level.Elements("Box").Select(Box).ToList();
+            Triggers = level.Elements("Trigger").Select(t => ((string)t.Attribute("Name"), Box(t))).ToList();
+        }
 
         /// <summary>Where a ray meets a character's upright capsule, taken as a cylinder.</summary>
         internal static float? RayCapsule(Vector3 origin, Vector3 direction, CCharacter character, float extraRadius)
