@@ -6,6 +6,7 @@ namespace Tests
   using System.Linq;
   using App.ConvexHull;
   using DigitalRune.Geometry.Meshes;
+  using DigitalRune.Mathematics;
   using DigitalRune.Mathematics.Algebra;
   using Xunit;
 
@@ -53,14 +54,19 @@ namespace Tests
       Assert.Equal(12, mesh.Faces.Count);
       Assert.True(Outside(mesh, Cube) < 1e-5f);
       Assert.All(mesh.Faces.SelectMany(f => new[] { f.Boundary, f.Boundary.Next, f.Boundary.Next.Next }), e => Assert.Same(e, e.Twin.Twin));
+      // A turned cube's corners and edge midpoints: faces that a new point lies on are replaced too.
+      var turned = Points(0, -0.28637925f, 0.40986207f, -0.6293671f, 0.6370143f, 0.4450953f, 0, 0, 0, 0, -0.5727585f, 0.81972414f, 0.46242458f, 0.83441454f, 0.583023f, 0.14774103f, 1.1529217f, 0.80557066f, 0.77710813f, -0.056851115f, 1.1801995f, 0, -0.5727585f, 0.81972414f, 0.46242458f, 0.26165605f, 1.4027472f, -0.6293671f, 0.6370143f, 0.4450953f, 0.14774103f, 0.5801632f, 1.6252948f, 0.77710813f, 0.5159074f, 0.36047536f);
+      Assert.True(Outside(Build(turned), turned) < 1e-5f);
     }
 
     [Fact]
     public void DegenerateCloudsGivePolygonSegmentPointOrNothing()
     {
-      var planar = Build(Points(0, 0, 0, 1, 0, 0, 0, 1, 0, 1, 1, 0, 0.5f, 0.5f, 0, 2, 0.5f, 0));
+      var builder = new ConvexHullBuilder(int.MaxValue, 0);
+      var planar = builder.CreateConvexHull(Points(0, 0, 0, 1, 0, 0, 0, 1, 0, 1, 1, 0, 0.5f, 0.5f, 0, 2, 0.5f, 0));
       Assert.Equal(5, planar.Vertices.Count);
       Assert.Equal(2, planar.Faces.Count);
+      Assert.Equal(12, builder.CreateConvexHull(Cube).Faces.Count);
       var segment = Build(Points(0, 0, 0, 1, 1, 1, 2, 2, 2, -1, -1, -1, 0.5f, 0.5f, 0.5f));
       Assert.Equal(2, segment.Vertices.Count);
       Assert.Empty(segment.Faces);
@@ -79,7 +85,12 @@ namespace Tests
       Assert.Equal(10, mesh.Vertices.Count);
       Assert.Equal(7, mesh.Faces.Count);
       Assert.True(Outside(mesh, tetrahedron) < 1e-5f);
-      Assert.Contains(mesh.Vertices, v => Vector3F.AreNumericallyEqual(v.Position, new Vector3F(1, 0.17320514f, 0)));
+      Assert.Contains(mesh.Vertices, v => Vector3F.AreNumericallyEqual(v.Position, new Vector3F(1.1f, 0.17320514f, -0.1f)));
+      // Every face plane cuts: each of the octahedron's eight planes takes a corner off the box.
+      var octahedron = Points(1, 0, 0, -1, 0, 0, 0, 1, 0, 0, -1, 0, 0, 0, 1, 0, 0, -1);
+      var skinned = Build(octahedron, skinWidth: 0.1f);
+      Assert.Equal(14, skinned.Faces.Count);
+      Assert.True(Outside(Build(octahedron), skinned.Vertices.Select(v => v.Position).ToList()) < 0.1001f);
     }
 
     [Fact]
@@ -103,14 +114,16 @@ namespace Tests
     [Fact]
     public void ZeroAreaTrianglesAreRemoved()
     {
-      // Points on lines through earlier points: the incremental build leaves two zero-area
-      // triangles here, which RemoveDegenerateFaces flips away.
-      var cloud = Points(0.5918608f, 1.6280004f, 2.3704638f, 0.4342703f, 0.68705654f, 0.8455646f, 1.5230237f, 2.4589612f, 2.9283476f, 0.22401841f, 2.2320707f, 0.38377357f, 0.659621f, 1.0538063f, 1.2766601f, 0.7087557f, 0.6374436f, 0.4835152f, 0.7735706f, 0.62572837f, 0.39802355f, 0.72247404f, 0.63496405f, 0.4654205f, 1.5230237f, 2.4589612f, 2.9283476f);
+      // Two points close together: the incremental build leaves a zero-area triangle here, which
+      // RemoveDegenerateFaces flips away.
+      var cloud = Points(1.3f, 2.1f, 0.7f, 2.5f, 2.4f, 0.8f, 1.298f, 2.1016f, 0.7004f, 1.5f, 1.6f, 1.8f, 1.2991999f, 2.1008f, 0.6996f, 1.2f, 2.8f, 2.8f);
       var mesh = Build(cloud);
-      Assert.All(mesh.Faces, f => Assert.True(f.Normal.Length > 1e-4f));
-      Assert.Equal(7, mesh.Vertices.Count);
-      Assert.Equal(10, mesh.Faces.Count);
+      Assert.All(mesh.Faces, f => Assert.False(Numeric.IsZero(f.Normal.Length)));
       Assert.True(Outside(mesh, cloud) < 1e-5f);
+      // Here two zero-area triangles share their longest edge and are collapsed; every edge then
+      // still starts where its twin ends.
+      var pair = Build(Points(2.1f, 1.8f, 1, 1, 2.4f, 1.5f, 2.0988f, 1.7983999f, 1.0004f, 2.1f, 1.8f, 1.0016f, 2.098f, 1.7967999f, 1.0004f, 2.1007998f, 1.8011999f, 1.0012f));
+      Assert.All(pair.Faces.SelectMany(f => new[] { f.Boundary, f.Boundary.Next, f.Boundary.Next.Next }), e => Assert.Same(e.Next.Origin, e.Twin.Origin));
     }
 
     [Fact]

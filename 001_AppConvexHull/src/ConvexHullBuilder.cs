@@ -41,6 +41,7 @@ namespace App.ConvexHull
       IEnumerable<Vector3F> inputPoints)
     {
       this._state = BuildState.Empty;
+      this._isPlanar = false;
       this._mesh = new DcelMesh();
       this._faces = new List<DcelFace>();
       this._taggedEdges = new List<DcelEdge>();
@@ -248,7 +249,10 @@ namespace App.ConvexHull
       }
 
       // The unit cube's vertices are mapped by sign onto the bounding box's corners. Each cut
-      // plane then trims this box toward the hull.
+      // plane then trims this box toward the hull. The box is grown by the skin width, as the
+      // planes are, so that its sides get the skin too.
+      var skin = new Vector3F(this._skinWidth, this._skinWidth, this._skinWidth);
+      aabb = new Aabb(aabb.Minimum - skin, aabb.Maximum + skin);
       this._mesh = DcelMesh.CreateCube();
       foreach (var vertex in 
         this._mesh.Vertices)
@@ -269,7 +273,7 @@ namespace App.ConvexHull
   
       // Each iteration consumes one plane. The loop stops early once the vertex limit is reached,
       // so the result may be coarser than the hull.
-      for (int iteration = 0; iteration < planes.Count && 
+      for (int iteration = 0; planes.Count > 0 && 
         this._mesh.Vertices.Count < 
         this._vertexLimit; 
         iteration++)
@@ -750,13 +754,13 @@ namespace App.ConvexHull
           neighbor = edges[edgeIndex].Twin.Face;
           if (neighbor != null)
           {
-            DcelMesh.GetPointPosition(
+            var neighborPosition = DcelMesh.GetPointPosition(
               point, 
               neighbor, 
               out distance);
             // A neighbor is treated as visible even when the point lies exactly on its plane,
             // which avoids coplanar triangles. Otherwise the shared edge belongs to the horizon.
-            if (distance >= 0.0f)
+            if (neighborPosition != PointPosition.Inside)
             {
               if (neighbor.Tag != 1)
               {
