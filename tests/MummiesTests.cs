@@ -192,6 +192,7 @@ namespace Tests
       var lines = Lines(Play(Script(NoAimingAssistance, "press DemoLevel1", "wait 2", "fire on", "wait 0.1", "fire off", "wait 4",
         "fire on", "wait 0.1", "fire off", "wait 0.3", "fire on", "wait 0.1", "fire off", "walk 0 -1", "wait 5", "exit")));
       Assert.Contains(lines, l => l.StartsWith("sound MummyChase at"));
+      Assert.Contains("Pistol shot hit Mummy1", lines);
       Assert.Contains("Mummy1 animation Hit", lines);
       Assert.Contains("Mummy1 animation Attack", lines);
       Assert.Contains(lines, l => l.StartsWith("Player1 damage 5 of 100"));

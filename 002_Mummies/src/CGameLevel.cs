@@ -96,10 +96,9 @@ namespace Mummies
             // entities.
             InitBotSpawnPoints();
 
-			// Disable unwanted collisions:
-			Simulator.EnableCollisions((int)EPhysicsGroup.PlayerShot, (int)EPhysicsGroup.Bot, false);
-			// Bot shots pass through other bots, and player shots pass through bots' own group and
-			// the player.
+			// Player shots hit bots. Disable unwanted collisions:
+			Simulator.EnableCollisions((int)EPhysicsGroup.PlayerShot, (int)EPhysicsGroup.Bot, true);
+			// Bot shots pass through other bots, and player shots pass through the player.
 			Simulator.EnableCollisions((int)EPhysicsGroup.BotShot, (int)EPhysicsGroup.Bot, false);
 			Simulator.EnableCollisions((int)EPhysicsGroup.PlayerShot, (int)EPhysicsGroup.LocalPlayer, false);
 		}
