@@ -3,7 +3,6 @@ namespace App.ConvexHull
   using System;
   using System.Collections.Generic;
   using DigitalRune;
-  using DigitalRune.Collections;
   using DigitalRune.Geometry;
   using DigitalRune.Geometry.Meshes;
   using DigitalRune.Geometry.Shapes;
@@ -180,7 +179,8 @@ namespace App.ConvexHull
 
         // Indices 0 to 3 are skipped for the same reason as above.
         if (apexIndex > 3)
-        {points[apexIndex] = points[3];
+        {
+          points[apexIndex] = points[3];
           points[3] = apexPoint;
         }
 
@@ -199,13 +199,9 @@ namespace App.ConvexHull
 
       this.RemoveDegenerateFaces();
 
-      // Two faces means a flat hull, front and back, which cannot be cut into a skin. The && binds
-      // tighter than ||, so the second test requires both a zero skin and a vertex count under the
-      // limit.
+      // Two faces means a flat hull, front and back, which cannot be cut into a skin.
       if (this._mesh.Faces.Count == 2 ||
-        (Numeric.IsZero(
-        this._skinWidth)) && this._mesh.Vertices.Count < 
-        this._vertexLimit)
+        (Numeric.IsZero(this._skinWidth) && this._mesh.Vertices.Count < this._vertexLimit))
       {
         return this._mesh;
       }
@@ -257,10 +253,8 @@ namespace App.ConvexHull
       foreach (var vertex in 
         this._mesh.Vertices)
       {
-        DcelVertex cubeVertex = vertex;
-        Vector3F cubePosition = vertex.Position;
-        cubeVertex.Position = new Vector3F(
-          cubePosition.X < 0.0f ? 
+        vertex.Position = new Vector3F(
+          vertex.Position.X < 0.0f ? 
             aabb.Minimum.X : 
             aabb.Maximum.X, 
           vertex.Position.Y < 0.0f ? 
@@ -273,10 +267,7 @@ namespace App.ConvexHull
   
       // Each iteration consumes one plane. The loop stops early once the vertex limit is reached,
       // so the result may be coarser than the hull.
-      for (int iteration = 0; planes.Count > 0 && 
-        this._mesh.Vertices.Count < 
-        this._vertexLimit; 
-        iteration++)
+      while (planes.Count > 0 && this._mesh.Vertices.Count < this._vertexLimit)
       {
         int bestIndex = 
           GetIndexOfBestPlane(
@@ -407,17 +398,6 @@ namespace App.ConvexHull
       var position = DcelMesh.GetPointPosition(
         point, 
         this._mesh.Vertex.Edge);
-      DcelVertex vertex0;
-      DcelVertex vertex1;
-      DcelVertex vertex2;
-      DcelEdge edge01;
-      DcelEdge edge10;
-      DcelEdge edge12;
-      DcelEdge edge21;
-      DcelEdge edge02;
-      DcelEdge edge20;
-      DcelFace frontFace;
-      DcelFace backFace;
       switch (position)
       {
         // A point on the segment's line but beyond an end moves that end outward. The vertex count
@@ -436,19 +416,19 @@ namespace App.ConvexHull
         // sharing three vertices. Both faces are recorded in _faces.
         default:
           this._state = BuildState.Planar;
-          vertex0 = this._mesh.Vertex;
-          vertex1 = edge.Twin.Origin;
-          vertex2 = new DcelVertex(
+          var vertex0 = this._mesh.Vertex;
+          var vertex1 = edge.Twin.Origin;
+          var vertex2 = new DcelVertex(
             point, 
             null);
-          edge01 = edge;
-          edge10 = edge01.Twin;
-          edge12 = new DcelEdge();
-          edge21 = new DcelEdge();
-          edge02 = new DcelEdge();
-          edge20 = new DcelEdge();
-          frontFace = new DcelFace();
-          backFace = new DcelFace();
+          var edge01 = edge;
+          var edge10 = edge01.Twin;
+          var edge12 = new DcelEdge();
+          var edge21 = new DcelEdge();
+          var edge02 = new DcelEdge();
+          var edge20 = new DcelEdge();
+          var frontFace = new DcelFace();
+          var backFace = new DcelFace();
           edge01.Next = edge12;
           edge01.Previous = edge20;
           edge10.Next = edge02;
@@ -486,12 +466,11 @@ namespace App.ConvexHull
     {
       var face = this._mesh.Vertex.Edge.Face;
       var backFace = face.Boundary.Twin.Face;
-      PointPosition position;
       // While the hull is not known to be planar, a point on either side of the triangle lifts it
       // into a volume. Inside means above the back face.
       if (!this._isPlanar)
       {
-        position = DcelMesh.GetPointPosition(
+        var position = DcelMesh.GetPointPosition(
           point, 
           face);
         if (position == PointPosition.Outside)
@@ -517,12 +496,11 @@ namespace App.ConvexHull
         Normal.Length;
       var edge = this._mesh.Vertex.Edge;
       DcelEdge outsideEdge = null;
-      PointPosition edgePosition;
       // Finds any boundary edge that sees the point. If none does, the point is inside the polygon
       // and is ignored.
       do
       {
-        edgePosition = DcelMesh.GetPointPosition(
+        var edgePosition = DcelMesh.GetPointPosition(
           point, 
           edge, 
           normal);
@@ -546,12 +524,11 @@ namespace App.ConvexHull
       DcelVertex firstVertex = null;
       DcelVertex lastVertex = null;
       edge = outsideEdge.Next;
-      PointPosition nextPosition;
       // Walks forward and then backward from the visible edge to find where visibility ends. These
       // two vertices bound the chain of edges replaced by the new vertex.
       do
       {
-        nextPosition = DcelMesh.GetPointPosition(
+        var nextPosition = DcelMesh.GetPointPosition(
           point, 
           edge, 
           normal);
@@ -571,10 +548,9 @@ namespace App.ConvexHull
       }
 
       edge = outsideEdge.Previous;
-      PointPosition previousPosition;
       do
       {
-        previousPosition = DcelMesh.GetPointPosition(
+        var previousPosition = DcelMesh.GetPointPosition(
           point, 
           edge, 
           normal);
@@ -664,7 +640,6 @@ namespace App.ConvexHull
         null);
       var edge = face.Boundary;
       DcelEdge previousEdge = null;
-      DcelFace nextFace;
       do
       {
         var newFace = new DcelFace();
@@ -690,9 +665,8 @@ namespace App.ConvexHull
         previousEdge = edge;
         // Steps to the next boundary edge of the same face by rotating through the twin face.
         edge = edge.Twin.Previous.Twin;
-        nextFace = edge.Face;
       }
-      while (nextFace == face);
+      while (edge.Face == face);
 
       previousEdge.Next.Twin = edge.Previous;
       edge.Previous.Twin = previousEdge.Next;
@@ -708,11 +682,8 @@ namespace App.ConvexHull
       Vector3F point)
     {
       DcelFace face = null;
-      var faceCount = this._faces.Count;
-
-      for (int faceIndex = 0; faceIndex < faceCount; faceIndex++)
+      foreach (var candidate in this._faces)
       {
-        DcelFace candidate = this._faces[faceIndex];
         if (DcelMesh.GetPointPosition(
           point, 
           candidate) == PointPosition.Outside)
@@ -737,27 +708,22 @@ namespace App.ConvexHull
         face);
       var minDistance = double.PositiveInfinity;
       DcelEdge horizonStart = null;
-      DcelEdge[] edges;
-      var edgeIndex = 0;
-      DcelFace neighbor;
-      float distance;
       while (stack.Count > 0)
       {
         face = stack.Pop();
-        edges = new DcelEdge[3];
+        var edges = new DcelEdge[3];
         edges[0] = face.Boundary;
         edges[1] = edges[0].Next;
         edges[2] = edges[1].Next;
-        for (
-          edgeIndex = 0; edgeIndex < 3; edgeIndex++)
+        for (var edgeIndex = 0; edgeIndex < 3; edgeIndex++)
         {
-          neighbor = edges[edgeIndex].Twin.Face;
+          var neighbor = edges[edgeIndex].Twin.Face;
           if (neighbor != null)
           {
             var neighborPosition = DcelMesh.GetPointPosition(
               point, 
               neighbor, 
-              out distance);
+              out float distance);
             // A neighbor is treated as visible even when the point lies exactly on its plane,
             // which avoids coplanar triangles. Otherwise the shared edge belongs to the horizon.
             if (neighborPosition != PointPosition.Inside)
@@ -851,11 +817,9 @@ namespace App.ConvexHull
       edge.Previous.Twin = previousEdge.Next;
       apex.Edge = horizonStart.Previous;
       this._mesh.Vertex = horizonStart.Origin;
-      var taggedCount = this._taggedEdges.Count;
-      for (
-        var i = 0; i < taggedCount; i++)
+      foreach (var taggedEdge in this._taggedEdges)
       {
-        this._taggedEdges[i].Tag = 0;
+        taggedEdge.Tag = 0;
       }
 
       this._mesh.Dirty = true;

@@ -13,14 +13,6 @@ namespace DigitalRune
   }
 }
 
-namespace DigitalRune.Collections
-{
-  /// <summary>ConvexHullBuilder imports this namespace but calls nothing of it; this keeps the namespace.</summary>
-  internal static class NamespaceMarker
-  {
-  }
-}
-
 namespace DigitalRune.Geometry
 {
   using System;
