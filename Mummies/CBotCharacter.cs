@@ -157,10 +157,10 @@ namespace Mummies
         {
             if (PathFinder.ValidWalkDirection)
             {
-                bool invert = (CharacterTemplate != null) ? CharacterTemplate.InvertModelOrientation : false;
+                bool invert = CharacterTemplate != null && CharacterTemplate.InvertModelOrientation;
                 // Models authored facing backwards get the walk direction negated so they face
                 // where they move.
-                ForwardVector = invert ? PathFinder.WalkDirection *(-1f) : PathFinder.WalkDirection;
+                ForwardVector = invert ? PathFinder.WalkDirection * -1f : PathFinder.WalkDirection;
 
                 if (snap)
                 {
@@ -280,8 +280,7 @@ namespace Mummies
 
         protected override int OnLoopFinishedState(TTime elapsed)
         {
-            int state = base.OnLoopFinishedState(elapsed);
-            return state;
+            return base.OnLoopFinishedState(elapsed);
         }
         #endregion
 
@@ -505,11 +504,11 @@ namespace Mummies
             if (distance > 0f && distance <= mViewDistance)
             {
                 dir.Normalize();
-                ICollisionDetector cd = Engine.Physics.API.Simulator.CollisionDetector;
-                cd.RayCollisionGroupId = (int)ECollisionGroupId.PlayerLineOfSight;
-                inSight = !cd.RayIntersectsAnything(eyes, dir, distance);
+                ICollisionDetector collisionDetector = Engine.Physics.API.Simulator.CollisionDetector;
+                collisionDetector.RayCollisionGroupId = (int)ECollisionGroupId.PlayerLineOfSight;
+                inSight = !collisionDetector.RayIntersectsAnything(eyes, dir, distance);
                 // The detector is shared, so the ray group must be restored after the test.
-                cd.RayCollisionGroupId = cd.DefaultRayCollisionGroupId;
+                collisionDetector.RayCollisionGroupId = collisionDetector.DefaultRayCollisionGroupId;
             }
 
             return inSight;

@@ -75,11 +75,11 @@ namespace Mummies
                 // Pointing down forces a fixed 30 degree pitch, ignoring the given pitch.
                 lookAngles.Pitch = new TAngle(30f, TAngle.EUnits.Degrees);
             }
-            XnaVector3 up = lookAngles.LookAtVector.ToXnaVector3();
-            mDirection = up;
+            XnaVector3 forward = lookAngles.LookAtVector.ToXnaVector3();
+            mDirection = forward;
             // The look direction is used as the forward axis of the world matrix; the offsets are
             // applied in that rotated frame.
-            XnaMatrix world = XnaMatrix.CreateWorld(pos, up, XnaVector3.UnitY); 
+            XnaMatrix world = XnaMatrix.CreateWorld(pos, forward, XnaVector3.UnitY);
 
             if (mLight != null)
             {

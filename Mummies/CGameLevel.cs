@@ -144,8 +144,7 @@ namespace Mummies
         {
             get
             {
-                bool result = base.ObjectiveAchieved;
-                return result;
+                return base.ObjectiveAchieved;
             }
         }
 
@@ -208,7 +207,7 @@ namespace Mummies
 				for (int i = 0, count = BotCharactersCount; i < count && !result; ++i)
 				{
 					CBotCharacter character = GetBotCharacter(i) as CBotCharacter;
-					result = character != null ? character.IsHidden : false;
+					result = character != null && character.IsHidden;
 				}
 				return result;
 			}
@@ -239,15 +238,15 @@ namespace Mummies
 			int botsSpawned = 0;
 			// Example: with 3 allowed at once and 1 active, up to 2 bots spawn this frame; never
 			// negative.
-			int neededBots = CMath.Max((mMaxSimultaneousBots - ActiveBotsCount), 0);
-			Vector3 lookAtVector = GetPlayerPosition().ToXnaVector3();
+			int neededBots = CMath.Max(mMaxSimultaneousBots - ActiveBotsCount, 0);
+			Vector3 playerPosition = GetPlayerPosition().ToXnaVector3();
 			// Stops once enough bots spawned or the spawn points run out; one call may not fill
 			// the quota.
 			for (int i = 0; botsSpawned < neededBots && i < mBotSpawnPoints.Size; ++i)
 			{
 				Matrix spawnPoint = mBotSpawnPoints.Get(i);
 				// Distance is a full 3D distance, so height differences count too.
-				float distance = (spawnPoint.Translation - lookAtVector).Length();
+				float distance = (spawnPoint.Translation - playerPosition).Length();
 
 				// Check if the bot can be spawned at this spawn point:
 				if (mBotIndex < BotCharactersCount &&
@@ -262,7 +261,7 @@ namespace Mummies
 					if (botCharacter != null && botCharacter.IsHidden)
 					{
 						// Bots face the player at the moment of spawning.
-						TVector3 lookAtDirection = new TVector3(lookAtVector - spawnPoint.Translation);
+						TVector3 lookAtDirection = new TVector3(playerPosition - spawnPoint.Translation);
 						botCharacter.Spawn(new TVector3(spawnPoint.Translation), lookAtDirection.GetNormalized());
 						botsSpawned++;
 					}

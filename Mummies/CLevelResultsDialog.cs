@@ -60,7 +60,6 @@ namespace Mummies
             // Only entry 0 is shown; with no entries the labels keep their old text.
             if (results.NumEntries > 0)
             {
-                CWindow textWindow = GetWindow("LevelTime");
                 CLevelResults.TEntry player0Entry = results.GetEntry(0);
 
                 ChangeLabelText("Gamertag", player0Entry.mPlayerName);

@@ -163,16 +163,14 @@ namespace Mummies
 			TVector2 result = new TVector2(1f, 1f);
 			if (profileData != null && CharacterTemplate != null)
 			{
-				int aimingSensitivityX = profileData.AimingSensitivityX;
-				switch (aimingSensitivityX)
+				switch (profileData.AimingSensitivityX)
 				{
 					case 0: break; // Normal factor
 					case 1: result.X *= CharacterTemplate.LookSensitivityFactor.X; break; // Very low
 					case 2: result.X /= CharacterTemplate.LookSensitivityFactor.X; break; // Very high
 				}
 
-				int aimingSensitivityY = profileData.AimingSensitivityY;
-				switch (aimingSensitivityY)
+				switch (profileData.AimingSensitivityY)
 				{
 					case 0: break; // Normal factor
 					case 1: result.Y *= CharacterTemplate.LookSensitivityFactor.Y; break; // Very low
@@ -432,7 +430,7 @@ namespace Mummies
 			float enduranceDt = mRunningForward ? -mEnduranceDecreaseRate : mEnduranceIncreaseRate;
 			// Endurance stays in 0..1. Example: decrease rate 0.25 drains a full bar in 4 seconds
 			// of running forward.
-			mEndurance = CMath.Clamp((mEndurance + enduranceDt * elapsed.FloatSeconds), 0f, 1f);
+			mEndurance = CMath.Clamp(mEndurance + enduranceDt * elapsed.FloatSeconds, 0f, 1f);
 			PlaySounds(currentSpeed);
 			UpdateFiringRumble();
 
@@ -491,8 +489,8 @@ namespace Mummies
 			if (FullDamage)
 			{
 				// Play losing animation:
-				float dt = CMath.Clamp(StateMachine.CurrentStateLoopTime.FloatSeconds / 3.5f, 0f, 1f);
-				mCamera.Fall(dt);
+				float fall = CMath.Clamp(StateMachine.CurrentStateLoopTime.FloatSeconds / 3.5f, 0f, 1f);
+				mCamera.Fall(fall);
 			}
 			else
 			{
@@ -539,8 +537,7 @@ namespace Mummies
 			// gives 500 + 2400 + 700 = 3600.
 			int remainingSeconds = success ? CMath.Max(180 - mLevelTime.IntSeconds, 0) : 0;
 			int remainingLife = success ? CMath.Max(100 - Damage, 0) : 0;
-			int result = (numKilledEnemies * 100) + (remainingSeconds * 20) + (remainingLife * 10);
-			return result;
+			return (numKilledEnemies * 100) + (remainingSeconds * 20) + (remainingLife * 10);
 		}
 		
 		/// <summary>

@@ -77,8 +77,7 @@ namespace Mummies
 			RegisterButtonCallback("Unlock", OnUnlock);
 
 			// Show buttons:
-			bool isDemoGame = CPlatform.IsDemoVersion;
-			ShowAvailableButtons(isDemoGame);
+			ShowAvailableButtons(CPlatform.IsDemoVersion);
 
 			// Show the main menu:
 			base.OnOpen(null);

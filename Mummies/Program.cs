@@ -19,7 +19,7 @@ namespace Mummies
 		/// </summary>
 		static void Main(string[] args)
 		{
-			// Register the current assembly to let the engine solve dependencies from xnab files:
+			// Register the current assembly to let the engine solve dependencies from xnb files:
 			CReflectionHelper.AddCurrentAssembly();
 
 			// Launch the game:
