@@ -33,7 +33,7 @@ namespace Mummies
             HideWindow("JackHammer", true);
             HideWindow("L85", true);
             HideWindow("M249", true);
-            for (int i = 0, count = (weaponNames != null) ? weaponNames.Length : 0; weaponNames != null && i < count; i++)
+            for (int i = 0, count = (weaponNames != null) ? weaponNames.Length : 0; i < count; i++)
             {
                 ShowWeaponIcon(weaponNames[i], i, count);
             }
